@@ -150,8 +150,7 @@ namespace ConssP
             int i;
             DateTime dt;
 
-            // Any exception from the read or from the UI dispatch is swallowed, so a failed read
-            // loses that data without a log line.
+            // An exception from the read or from the UI dispatch is logged; that data is lost.
             cReadBuffer = new Byte[1024];
 
             try
@@ -204,8 +203,9 @@ namespace ConssP
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception emsg)
             {
+                m_Comm.wnd1.Dispatcher.BeginInvoke(DispatcherPriority.Normal, m_Comm.wnd1.delegateAddListItem, emsg.ToString());
             }
         }
 
@@ -315,11 +315,10 @@ namespace ConssP
         {
             String sAllKeyPath = @"HKEY_CURRENT_USER\Software\Velmora\Conss8";
 
-            // Creates the key path so the reads below find an existing key; GetValue then returns
-            // the given default for each missing value.
-            RegistryKey r = Registry.CurrentUser.CreateSubKey("Software");
-            r = r.CreateSubKey("Velmora");
-            r = r.CreateSubKey("Conss8");
+            // Creates the key path so the reads below find an existing key, then closes it;
+            // GetValue then returns the given default for each missing value.
+            RegistryKey r = Registry.CurrentUser.CreateSubKey(@"Software\Velmora\Conss8");
+            r.Close();
 
             // The casts assume the values are DWORDs, as SaveConfig writes them from ints.
             m_nComPort = (int)Registry.GetValue(sAllKeyPath, "ComPort", 1);

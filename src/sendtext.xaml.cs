@@ -190,11 +190,19 @@ namespace ConssP
                     }
 
                     // Mnemonics set a non-zero value first; everything else is parsed as hex, so
-                    // "00" also reaches here and gives 0. A non-hex token throws a FormatException
-                    // not caught here.
+                    // "00" also reaches here and gives 0. A token that is not hex is logged and
+                    // nothing is sent.
                     if (nData == 0)
                     {
-                        nData = Convert.ToInt32(s, 16);
+                        try
+                        {
+                            nData = Convert.ToInt32(s, 16);
+                        }
+                        catch (System.Exception emsg) when (emsg is System.FormatException || emsg is System.OverflowException)
+                        {
+                            wnd1.AddListItemMethod("送信できません: " + s);
+                            return;
+                        }
                     }
                 }
 

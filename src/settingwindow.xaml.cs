@@ -105,9 +105,12 @@ namespace ConssP
 
         private void btnConfirm_Click(object sender, RoutedEventArgs e)
         {
-            // SelectedItem is null when nothing is selected, so every line here needs a selection
-            // in each list.
-            nComPort = Convert.ToInt32(cmbComPort.SelectedItem.ToString().Substring(3));
+            // With no port chosen (none present, or the stored one missing) nComPort keeps its
+            // value; the other lists always open on a stored value from them.
+            if (cmbComPort.SelectedItem != null)
+            {
+                nComPort = Convert.ToInt32(cmbComPort.SelectedItem.ToString().Substring(3));
+            }
             nBaudRate = Convert.ToInt32(cmbBau.SelectedItem.ToString());
             // Any choice other than "7" gives 8.
             nBit = cmbBit.SelectedItem.ToString().Equals("7") ? 7 : 8;
