@@ -63,7 +63,6 @@ namespace ConssP
         {
             InitializeComponent();
 
-            m_Comm = new MySerialPort(this);
             lockT = new Object();
             m_Comm = new MySerialPort(this);
             delegateAddListItem = new AddListItem(AddListItemMethod);
@@ -211,7 +210,6 @@ namespace ConssP
 
         private bool OpenComm()
         {
-            String s1 = "";
             String sParity = "";
             String sStop = "";
             bool result = false;
@@ -223,10 +221,7 @@ namespace ConssP
                 m_Comm.Close();
             }
 
-            // The assignment sets PortName and also appends "COMn" to s1.
-            s1 = s1 + (m_Comm.PortName = "COM" + m_nComPort.ToString());
-            s1 = s1 + " ";
-            s1 = s1 + m_nBaudRate.ToString();
+            m_Comm.PortName = "COM" + m_nComPort.ToString();
 
             m_Comm.BaudRate = m_nBaudRate;
             m_Comm.DataBits = m_nBit;
