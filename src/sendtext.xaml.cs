@@ -27,17 +27,13 @@ namespace ConssP
         /// Folds one byte into a 16-bit CRC one byte at a time; only the low 8 bits of the byte are
         /// used.
         /// </summary>
-        private uint addCRC(uint crc, byte cc)
+        private uint addCRC(uint crc, byte c)
         {
-            byte c = cc;
-
             uint q = crc ^ ((uint)(c & 0xFF));
             uint t = q ^ ((q << 4) & 0xFF);
 
             uint d = (t & 0xF0) | (q & 0x0F);
-            uint newcrc = ((crc >> 8) & 0xFF) ^ (d << 8) ^ (d << 3) ^ ((d >> 4) & 0xFF);
-
-            return newcrc;
+            return ((crc >> 8) & 0xFF) ^ (d << 8) ^ (d << 3) ^ ((d >> 4) & 0xFF);
         }
 
         /// <summary>
@@ -64,7 +60,7 @@ namespace ConssP
         {
             int n;
             byte bcc = 0;
-            if (nFlag == (byte)'X')
+            if (nFlag == 'X')
             {
                 for (n = 1; n < len; n++)
                 {
@@ -109,7 +105,6 @@ namespace ConssP
             bool bByFlag = false;
             int nLength;
             String[] ss;
-            int ssLength;
 
             if (listBox2.SelectedIndex < 0)
             {
@@ -121,9 +116,8 @@ namespace ConssP
             // Text after the first ']' is the data; a line without ']' is all data, so a name-only
             // entry "[x]" sends nothing.
             ss = sSelect.Split(']');
-            ssLength = ss.Length;
 
-            if( ssLength != 1 )
+            if( ss.Length != 1 )
             {
                 sSelect = ss[1];
             }
@@ -150,8 +144,7 @@ namespace ConssP
                 {
                     if (s.Length > 1)
                     {
-                        char[] cc = s.ToCharArray(1, 1);
-                        nData = (int)cc[0];
+                        nData = s[1];
                     }
                 }
                 else
@@ -220,13 +213,13 @@ namespace ConssP
                             // The argument nLength is read before the increment, so the checksum
                             // covers only the data bytes. XOR Top starts at index 0, XOR at index
                             // 1 and skips the first byte.
-                            cWriteBuffer[nLength++] = (byte)makeBcc(cWriteBuffer, nLength, (int)0);
+                            cWriteBuffer[nLength++] = makeBcc(cWriteBuffer, nLength, 0);
                             break;
                         case 2:
-                            cWriteBuffer[nLength++] = (byte)makeBcc(cWriteBuffer, nLength, (int)1);
+                            cWriteBuffer[nLength++] = makeBcc(cWriteBuffer, nLength, 1);
                             break;
                         case 3:
-                            cWriteBuffer[nLength++] = (byte)makeBcc(cWriteBuffer, nLength, (int)'X');
+                            cWriteBuffer[nLength++] = makeBcc(cWriteBuffer, nLength, 'X');
                             break;
                         case 4:
                             uint k = makeCRC(cWriteBuffer, nLength);
