@@ -210,9 +210,10 @@ namespace ConssP
                         case 0:
                             break;
                         case 1:
-                            // The argument nLength is read before the increment, so the checksum
-                            // covers only the data bytes. XOR Top starts at index 0, XOR at index
-                            // 1 and skips the first byte.
+                            // The index nLength++ is taken first, so makeBcc also reads the
+                            // checksum's own slot; it is still zero, so the checksum covers only
+                            // the data bytes. XOR Top starts at index 0, XOR at index 1 and skips
+                            // the first byte.
                             cWriteBuffer[nLength++] = makeBcc(cWriteBuffer, nLength, 0);
                             break;
                         case 2:
