@@ -102,7 +102,7 @@ namespace ConssP
             Byte[] cWriteBuffer;
             String[] sData;
             int n;
-            bool bByFlag = false;
+            bool bBccFlag = false;
             int nLength;
             String[] ss;
 
@@ -158,7 +158,7 @@ namespace ConssP
                     }
                     else if (s.Equals("BCC"))
                     {
-                        bByFlag = true;
+                        bBccFlag = true;
                         break;
                     }
                     else if (s.Equals("STX"))
@@ -203,7 +203,7 @@ namespace ConssP
                 // buffer.
                 cWriteBuffer[nLength++] = (byte)nData;
             }
-                if (bByFlag)
+                if (bBccFlag)
                 {
                     switch (comboBCC.SelectedIndex)
                     {
@@ -344,9 +344,9 @@ namespace ConssP
 
                 // Runs before the empty check; an unchanged edit also matches itself and is
                 // refused as a duplicate.
-                for (int axu = 0; axu < listBox2.Items.Count; axu++)
+                for (int i = 0; i < listBox2.Items.Count; i++)
                 {
-                    if (listBox2.Items[axu].Equals(c))
+                    if (listBox2.Items[i].Equals(c))
                     {
                         MessageBox.Show("同じテキストがあります");
                         return;
@@ -383,7 +383,7 @@ namespace ConssP
         private void textBox1_OnKeyDown(Object sender, System.Windows.Input.KeyEventArgs e)
         {
             // Enter commits the text, Escape only hides the box and keeps its text.
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 UpdateText();
                 return;
